@@ -104,7 +104,7 @@ namespace InstallUtility.Tests
 				}, null);
 
 				Session session = NewSession("WEBSERVICEADDRESS", " 127.0.0.1:" + port + "/IQSWS/ ");
-				Assert.Equal(ActionResult.Success, CustomActions.VerifyWebService(session));
+				Assert.Equal(0, ClosingMessageBoxes(() => Assert.Equal(ActionResult.Success, CustomActions.VerifyWebService(session))));
 				Assert.Equal("0", session["INVALIDWEBSERVICE"]);
 				Assert.Equal("/IQSWS/IQSWebService.asmx", requested);
 			}
