@@ -172,6 +172,8 @@ namespace InstallUtility
 
 				installLocation = setWebConfigLocation(installLocation);
 
+				ConfigureWSLocation(webServiceLocation, installLocation);
+
 				//work to update to version 3
 				ModifyConfigFileToV3(installLocation);
 				ModifyConfigFileToV13(installLocation);
@@ -778,6 +780,8 @@ namespace InstallUtility
 				{
 					webServiceLocation = "http://localhost/IQSWS/IQSwebService.asmx";
 				}
+
+				UpdateAppSetting(configDoc, appSettingsNode, "IQSWSAddress", webServiceLocation);
 
 				// save back to the file
 				configDoc.Save(installLocation);

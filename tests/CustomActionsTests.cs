@@ -66,6 +66,16 @@ namespace InstallUtility.Tests
 			Assert.NotNull(host.SelectSingleNode("//application[@path='/IQS' and @serviceAutoStartEnabled='true' and @serviceAutoStartProvider='IQSApplicationPreload']"));
 			Assert.NotNull(host.SelectSingleNode("//applicationPools/add[@name='IQSWebPool' and @startMode='AlwaysRunning' and @autoStart='true']"));
 			Assert.Null(host.SelectSingleNode("//application[@path='/']/@serviceAutoStartEnabled"));
+
+			Assert.Equal("http://myserver/IQSWS/IQSWebService.asmx", web.SelectSingleNode("//appSettings/add[@key='IQSWSAddress']/@value").Value);
+			Session reader = NewSession("APPDIR", AppDir);
+			CustomActions.GetWebServiceLocation(reader);
+			Assert.Equal("http://myserver/IQSWS/IQSWebService.asmx", reader["WEBSERVICEADDRESS"]);
+
+			session["WEBSERVICEADDRESS"] = "http://localhost:4128/IQSwebService.asmx";
+			Assert.Equal(ActionResult.Success, CustomActions.ConfigureAppWebConfig(session));
+			CustomActions.GetWebServiceLocation(reader);
+			Assert.Equal("http://localhost/IQSWS/IQSwebService.asmx", reader["WEBSERVICEADDRESS"]);
 		}
 
 		[Fact]
