@@ -56,8 +56,9 @@ class TdsConnection(NetworkStream stream, string folder, string user, string pas
 				if (!open) break;
 			}
 		}
-		catch (IOException)
+		catch (Exception)
 		{
+			// A request that the stand-in can't read ends this connection only.
 		}
 		finally
 		{
@@ -112,9 +113,10 @@ class TdsConnection(NetworkStream stream, string folder, string user, string pas
 		string loginPassword = Encoding.Unicode.GetString(scrambled.Select(b => (byte)((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4)).ToArray());
 		string loginUser = Field(40), file = Path.Combine(folder, Field(68) + ".db");
 
-		if (loginUser != user || loginPassword != password || !File.Exists(file))
+		bool loginMatches = loginUser == user && loginPassword == password;
+		if (!loginMatches || !File.Exists(file))
 		{
-			if (loginUser == user && loginPassword == password)
+			if (loginMatches)
 			{
 				Error(4060, 11, "Cannot open database \"" + Field(68) + "\" requested by the login. The login failed.");
 			}
@@ -188,16 +190,17 @@ class TdsConnection(NetworkStream stream, string folder, string user, string pas
 
 	bool Run(string batch, IEnumerable<SqliteParameter> parameters)
 	{
+		// Each statement runs by itself and gets its own DONE. What does not compile runs as it stands, to give its error.
 		List<string> statements = new List<string>();
 		for (string rest = batch; rest.Trim().Length > 0;)
 		{
-			raw.sqlite3_prepare_v2(database.Handle, rest, out sqlite3_stmt prepared, out string tail);
-			if (prepared.IsInvalid && tail == rest) break;
-			if (!prepared.IsInvalid) statements.Add(rest.Substring(0, rest.Length - tail.Length));
-			prepared.Dispose();
+			int compiled = raw.sqlite3_prepare_v2(database.Handle, rest, out sqlite3_stmt prepared, out string tail);
+			if (compiled != raw.SQLITE_OK) tail = "";
+			if (compiled != raw.SQLITE_OK || !prepared.IsInvalid) statements.Add(rest.Substring(0, rest.Length - tail.Length));
+			prepared?.Dispose();
 			rest = tail;
 		}
-		if (statements.Count == 0) statements.Add(batch);
+		if (statements.Count == 0) return Done(0, 0);
 
 		for (int i = 0; i < statements.Count; i++)
 		{
@@ -220,7 +223,7 @@ class TdsConnection(NetworkStream stream, string folder, string user, string pas
 					Done(more, 0);
 				}
 			}
-			catch (SqliteException e)
+			catch (Exception e)
 			{
 				Error(50000, 16, e.Message);
 				Done((byte)(more | DoneError), 0);
