@@ -111,14 +111,14 @@ class TdsConnection(NetworkStream stream, string folder, string user, string pas
 		// The client swaps the nibbles of each password byte and XORs it with 0xA5.
 		byte[] scrambled = login.AsSpan(BitConverter.ToUInt16(login, 44), BitConverter.ToUInt16(login, 46) * 2).ToArray();
 		string loginPassword = Encoding.Unicode.GetString(scrambled.Select(b => (byte)((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4)).ToArray());
-		string loginUser = Field(40), file = Path.Combine(folder, Field(68) + ".db");
+		string loginUser = Field(40), catalog = Field(68), file = Path.Combine(folder, catalog + ".db");
 
 		bool loginMatches = loginUser == user && loginPassword == password;
 		if (!loginMatches || !File.Exists(file))
 		{
 			if (loginMatches)
 			{
-				Error(4060, 11, "Cannot open database \"" + Field(68) + "\" requested by the login. The login failed.");
+				Error(4060, 11, "Cannot open database \"" + catalog + "\" requested by the login. The login failed.");
 			}
 			Error(18456, 14, "Login failed for user '" + loginUser + "'.");
 			Done(DoneError, 0);
