@@ -206,11 +206,10 @@ namespace Microsoft.Web.Administration
 		}
 
 		/// <summary>
-		/// The pool's autoStart attribute; IIS takes a missing one as true.
+		/// Sets the pool's autoStart attribute.
 		/// </summary>
 		public bool AutoStart
 		{
-			get { return Element.GetAttribute("autoStart") != "false"; }
 			set { SetAttributeValue("autoStart", value); }
 		}
 	}
