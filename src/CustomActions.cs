@@ -309,10 +309,12 @@ namespace InstallUtility
                     }
 					webServiceLocation = checkWebServiceAddress(webServiceLocation);
 					// attempt to access the url
-					WebClient wc = new WebClient();
-					// Any response body counts as valid; only an exception from the request marks
-					// the address invalid.
-					string u = wc.DownloadString(webServiceLocation);
+					using (WebClient wc = new WebClient())
+					{
+						// Any response body counts as valid; only an exception from the request marks
+						// the address invalid.
+						string u = wc.DownloadString(webServiceLocation);
+					}
 				}
 				catch(System.Exception exc)
 				{
@@ -825,7 +827,7 @@ namespace InstallUtility
 				XmlNode systemWebNode = GetChildNode(configDoc, configNode, "system.web");
 				XmlNode compilationNode = GetChildNode(configDoc, systemWebNode, "compilation");
 				// set the debug attribute to false
-				compilationNode.Attributes["debug"].Value = "false";
+				CreateAttribute(configDoc, compilationNode, "debug", "false");
 
 				// add line <add tagPrefix="uc" tagName="popupHeader" src="~/CommonObj/PopupHeader.ascx" />
 				XmlNode pages = GetChildNode(configDoc, systemWebNode, "pages");
@@ -867,20 +869,25 @@ namespace InstallUtility
 				XmlNode webServerNode = GetChildNode(configDoc, configNode, "system.webServer");
 				XmlNode httpProtocolNode = GetChildNode(configDoc, webServerNode, "httpProtocol");
 				XmlNode customHeadersNode = GetChildNode(configDoc, httpProtocolNode, "customHeaders");
-				// Only the first add element under customHeaders is changed, whatever header it
-				// names.
-				XmlNode addNode = GetChildNode(configDoc, customHeadersNode, "add");
-
+				// The X-UA-Compatible header is changed, or added when there is none; other headers
+				// are left as they are.
+				XmlNode addNode = customHeadersNode.SelectSingleNode("add[@name='X-UA-Compatible']");
+				if (addNode == null)
+				{
+					XmlElement headerEl = configDoc.CreateElement("add");
+					headerEl.SetAttribute("name", "X-UA-Compatible");
+					addNode = customHeadersNode.AppendChild(headerEl);
+				}
 
 				//<add name="X-UA-Compatible" value="IE=Edge" />
-				addNode.Attributes["value"].Value = "IE=Edge";
+				CreateAttribute(configDoc, addNode, "value", "IE=Edge");
 
 
 				// update the new runtime element for V3
 				XmlNode runtimeNode = GetChildNode(configDoc, configNode, "runtime");
 				XmlNode enforceFIPSNode = GetChildNode(configDoc, runtimeNode, "enforceFIPSPolicy");
 				// set it to the specified value
-				enforceFIPSNode.Attributes["enabled"].Value = "false";
+				CreateAttribute(configDoc, enforceFIPSNode, "enabled", "false");
 
 				// save back to the file
 				configDoc.Save(installLocation);
@@ -1102,8 +1109,8 @@ namespace InstallUtility
 			if (Regex.IsMatch(dbServer, @":\d+$"))
 			{
 				// If the regex is set then we need the tcp: added to the beginning of the connection string
-				// so it will use the correct port
-				csb.DataSource = "tcp:" + dbServer;
+				// so it will use the correct port, which SqlClient takes after a comma
+				csb.DataSource = "tcp:" + Regex.Replace(dbServer, @":(\d+)$", ",$1");
 			}
 			else
 			{
@@ -1151,7 +1158,7 @@ namespace InstallUtility
 			return connValid;
 		}
 
-		private static string GetDatabaseVersion(string dbConnString)
+		private static string GetDatabaseVersion(string dbConnString, bool rawVersion = false)
 		{
 			// default to version 0
 			string currentVersion = "0";
@@ -1177,6 +1184,11 @@ namespace InstallUtility
 			{
 				// close the connection
 				conn.Close();
+			}
+			// UpdateDatabase asks for the stored version string itself.
+			if (rawVersion)
+			{
+				return currentVersion.Trim();
 			}
 			// Raw stored version strings are mapped to a single installer step number, for example
 			// "3.1.0|V3.1.0" gives "4" and "7.1.3|V7.1.3" gives "16"; any unknown string gives
@@ -1233,11 +1245,10 @@ namespace InstallUtility
 			// each branch below must leave the database at a later stored version.
 			string finalDatabaseVersion = "3.0.1|V3.0.1";
 			string currentVersion = "0";
-			currentVersion = GetDatabaseVersion(connectionString);
+			currentVersion = GetDatabaseVersion(connectionString, true);
 
-			// Raw strings are compared here rather than the step numbers that GetDatabaseVersion
-			// returns, so every case label must match a value the switch in GetDatabaseVersion
-			// also accepts.
+			// The stored version strings themselves are compared here, not the step numbers that
+			// GetDatabaseVersion gives the installer.
 			while (finalDatabaseVersion != currentVersion)
 			{
 				switch (currentVersion)
@@ -1322,7 +1333,7 @@ namespace InstallUtility
 
 				// The version is read again from the database after each step, because the scripts
 				// themselves record the new version.
-				currentVersion = GetDatabaseVersion(connectionString);
+				currentVersion = GetDatabaseVersion(connectionString, true);
 			}
 		}
 
@@ -1339,11 +1350,12 @@ namespace InstallUtility
 				// get the file
 				Stream stream = assembly.GetManifestResourceStream(assembly.GetName().Name + "." + name);
 
-				// read it into a string
-				StreamReader sr =  new StreamReader(stream);
-
-				// return it
-				return sr.ReadToEnd();
+				// read it into a string; closing the reader closes the stream
+				using (StreamReader sr =  new StreamReader(stream))
+				{
+					// return it
+					return sr.ReadToEnd();
+				}
 			}
 			catch(Exception exc)
 			{

@@ -59,6 +59,7 @@ namespace InstallUtility.Tests
 			Assert.Equal("1000000", web.SelectSingleNode("//jsonSerialization/@maxJsonLength").Value);
 			Assert.Equal(2, web.SelectNodes("//pages/controls/add[@tagName='popupHeader' or @tagName='IRWINResourceDataViewer']").Count);
 			Assert.Equal("300", web.SelectSingleNode("/configuration/location[@path='wft/wfImportPersons.aspx']/system.web/httpRuntime/@executionTimeout").Value);
+			Assert.Equal("IE=Edge", web.SelectSingleNode("//customHeaders[count(add)=1]/add[@name='X-UA-Compatible']/@value").Value);
 
 			XmlDocument host = new XmlDocument();
 			host.Load(HostConfigPath);
@@ -76,6 +77,24 @@ namespace InstallUtility.Tests
 			Assert.Equal(ActionResult.Success, CustomActions.ConfigureAppWebConfig(session));
 			CustomActions.GetWebServiceLocation(reader);
 			Assert.Equal("http://localhost/IQSWS/IQSwebService.asmx", reader["WEBSERVICEADDRESS"]);
+		}
+
+		[Fact]
+		public void ConfigureAppWebConfigAddsTheSettingsThatTheWebConfigLacks()
+		{
+			File.WriteAllText(WebConfigPath, @"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <system.web><compilation /></system.web>
+  <system.webServer><httpProtocol><customHeaders><add name=""X-Frame-Options"" value=""SAMEORIGIN"" /></customHeaders></httpProtocol></system.webServer>
+</configuration>");
+			Assert.Equal(ActionResult.Success, CustomActions.ConfigureAppWebConfig(NewSession("APPDIR", AppDir, "WEBSERVICEADDRESS", "myserver", "IQS_SITE", "IQS")));
+
+			XmlDocument web = new XmlDocument();
+			web.Load(WebConfigPath);
+			Assert.Equal("false", web.SelectSingleNode("//compilation/@debug").Value);
+			Assert.Equal("SAMEORIGIN", web.SelectSingleNode("//customHeaders/add[@name='X-Frame-Options']/@value").Value);
+			Assert.Equal("IE=Edge", web.SelectSingleNode("//customHeaders/add[@name='X-UA-Compatible']/@value").Value);
+			Assert.Equal("false", web.SelectSingleNode("/configuration/runtime/enforceFIPSPolicy/@enabled").Value);
 		}
 
 		[Fact]
