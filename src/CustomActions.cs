@@ -132,9 +132,9 @@ namespace InstallUtility
 						session["SQLPASSWORD"] = "";
 					}
 
-					// The result is unused, but GetChildNode still appends an appSettings element
-					// to the in-memory document when one is missing.
-					XmlNode appSettingsNode = GetChildNode(configDoc,configNode,"appSettings");
+					// GetChildNode appends an appSettings element to the in-memory document when
+					// one is missing.
+					GetChildNode(configDoc,configNode,"appSettings");
 					SetCurrentWebSiteAndPool(session["APPDIR"], session);
 					// success - return that everything went ok
 					return ActionResult.Success;
@@ -270,7 +270,6 @@ namespace InstallUtility
 					// Popup a messagebox informing the user
 					MessageBox.Show("The database connection is not valid. You must enter a valid connection before proceeding.");
 				}
-				string installLocation = session["APPDIR"];
 				// The version lookup swallows its own errors, so an invalid connection still
 				// reaches here and gives "0".
 				string currentVersion = GetDatabaseVersion(dbConnString);
@@ -313,7 +312,7 @@ namespace InstallUtility
 					{
 						// Any response body counts as valid; only an exception from the request marks
 						// the address invalid.
-						string u = wc.DownloadString(webServiceLocation);
+						wc.DownloadString(webServiceLocation);
 					}
 				}
 				catch(System.Exception exc)
@@ -468,7 +467,6 @@ namespace InstallUtility
 				// Get the values from the session
 				string installLocation = session["APPDIR"];
 				string appDataLocation = setAppDataLocation(installLocation);
-				string irwinPassphrase = "";
 
 				// Check here to see if the certificate file is already there
 				if (!System.IO.File.Exists(appDataLocation + "IRWINCertificate.pfx"))
@@ -477,8 +475,7 @@ namespace InstallUtility
 					// The passphrase is made only when no certificate exists, and
 					// CreateCertificate reads it from IRWINPASSWORD, so this action must run
 					// first.
-					irwinPassphrase = rsg.GetRandomString(15);
-					session["IRWINPASSWORD"] = irwinPassphrase;
+					session["IRWINPASSWORD"] = rsg.GetRandomString(15);
 				}
 				else
 				{
@@ -667,7 +664,7 @@ namespace InstallUtility
 
 				// get the connectionstringsnode
 				XmlNode connNode = GetChildNode(configDoc, configNode, "connectionStrings");
-				XmlNode appSettings = GetChildNode(configDoc,configNode,"appSettings");
+				GetChildNode(configDoc,configNode,"appSettings");
 
 				// find the child node matching for the connstring we've asked for
 				bool blnFound = false;
@@ -1244,8 +1241,7 @@ namespace InstallUtility
 			// The loop keeps upgrading until the raw stored version equals this exact string, so
 			// each branch below must leave the database at a later stored version.
 			string finalDatabaseVersion = "3.0.1|V3.0.1";
-			string currentVersion = "0";
-			currentVersion = GetDatabaseVersion(connectionString, true);
+			string currentVersion = GetDatabaseVersion(connectionString, true);
 
 			// The stored version strings themselves are compared here, not the step numbers that
 			// GetDatabaseVersion gives the installer.
