@@ -814,8 +814,8 @@ namespace InstallUtility
 				// add <jsonSerialization maxJsonLength="1000000" />
 				XmlNode extensionsNode = GetChildNode(configDoc, configNode, "system.web.extensions");
 				XmlNode scriptingNode = GetChildNode(configDoc, extensionsNode, "scripting");
-				XmlNode serializationNode = GetChildNode(configDoc, scriptingNode, "webServices");
-				XmlNode jsonSerializationNode = GetChildNode(configDoc, serializationNode, "jsonSerialization");
+				XmlNode webServicesNode = GetChildNode(configDoc, scriptingNode, "webServices");
+				XmlNode jsonSerializationNode = GetChildNode(configDoc, webServicesNode, "jsonSerialization");
 				// CreateAttribute overwrites any existing maxJsonLength with 1000000.
 				CreateAttribute(configDoc, jsonSerializationNode, "maxJsonLength", "1000000");
 
@@ -954,13 +954,13 @@ namespace InstallUtility
 					if (!blnFound)
 					{
 						// create the resource data viewer control
-						XmlElement popupEl = configDoc.CreateElement("add");
-						popupEl.SetAttribute("tagPrefix", "rdv");
-						popupEl.SetAttribute("tagName", "IRWINResourceDataViewer");
-						popupEl.SetAttribute("src", "~/Controls/IRWINResourceDataViewer.ascx");
+						XmlElement dataViewerEl = configDoc.CreateElement("add");
+						dataViewerEl.SetAttribute("tagPrefix", "rdv");
+						dataViewerEl.SetAttribute("tagName", "IRWINResourceDataViewer");
+						dataViewerEl.SetAttribute("src", "~/Controls/IRWINResourceDataViewer.ascx");
 
 						// add it to the controls node
-						controls.AppendChild(popupEl);
+						controls.AppendChild(dataViewerEl);
 					}
 				}
 
@@ -1059,24 +1059,24 @@ namespace InstallUtility
 			// The path is placed between single quotes inside the XPath, so a path that contains
 			// an apostrophe would break the query; descendant:: finds a matching location at any
 			// depth.
-			XmlNode reportLocation = configurationNode.SelectSingleNode("descendant::location[@path='" + locationPath + "']");
-			if (reportLocation != null)
+			XmlNode existingLocation = configurationNode.SelectSingleNode("descendant::location[@path='" + locationPath + "']");
+			if (existingLocation != null)
 			{
 				// An existing location for this path is left untouched, so its timeouts and limits
 				// are not overwritten.
 				return;
 			}
 
-			XmlElement reportsRuntimeEl = configDoc.CreateElement("location");
-			reportsRuntimeEl.SetAttribute("path", locationPath);
+			XmlElement locationEl = configDoc.CreateElement("location");
+			locationEl.SetAttribute("path", locationPath);
 			XmlElement systemWebEl = configDoc.CreateElement("system.web");
 			XmlElement httpRuntimeEl = configDoc.CreateElement("httpRuntime");
 			httpRuntimeEl.SetAttribute("executionTimeout", executionTimeout);
 			httpRuntimeEl.SetAttribute("maxRequestLength", maxRequestLength);
 			httpRuntimeEl.SetAttribute("requestLengthDiskThreshold", requestLengthDiskThreshold);
 			systemWebEl.AppendChild(httpRuntimeEl);
-			reportsRuntimeEl.AppendChild(systemWebEl);
-			configurationNode.AppendChild(reportsRuntimeEl);
+			locationEl.AppendChild(systemWebEl);
+			configurationNode.AppendChild(locationEl);
 			// The file is saved after each location is added, so the locations added before an
 			// exception remain on disk.
 			configDoc.Save(configPath);
